@@ -44,7 +44,7 @@ namespace Modmee.Setup {
         public Installation(string folder) {
             // The trailing backslash is trimmed, so "C:\" becomes "C:" and fails the length check
             // below.
-            Root = Path.GetFullPath(folder).TrimEnd('\\');
+            Root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             if (Root.Length<3 || !Directory.Exists(Root))
                 throw new IOException("Select a VISE installation folder.");
             Files.NoLinks(Root);
@@ -152,7 +152,7 @@ namespace Modmee.Setup {
         /// </summary>
         public static string At(string root, string name) {
             string full = Path.GetFullPath(Path.Combine(root,name));
-            if (!full.StartsWith(root.TrimEnd('\\')+"\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid path.");
+            if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid path.");
             NoLinks(full);
             return full;
         }
@@ -179,7 +179,7 @@ namespace Modmee.Setup {
         public readonly string Root;
         internal readonly Dictionary<string, string> Expected = new Dictionary<string, string>();
         public Payload(string folder) {
-            Root = Path.GetFullPath(folder).TrimEnd('\\');
+            Root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             // Each row is a 64-character hash, two skipped characters, then the key from column
             // 66. A shorter row throws in Substring, and a duplicate key throws in Add.
             using (var stream = typeof(Payload).Assembly.GetManifestResourceStream("files"))
@@ -207,7 +207,7 @@ namespace Modmee.Setup {
         internal static string Relative(string key) {return key.Substring(key.IndexOf('/')+1);}
         public List<string> Select(Installation target, bool upgrade) {
             if (upgrade && !target.CanUpgrade) throw new IOException("Runtime upgrade unavailable. Refresh the selected installation.");
-            if (target.Root.StartsWith(Root+"\\", StringComparison.OrdinalIgnoreCase))
+            if (target.Root.StartsWith(Root+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Select the game or VISE installation outside the package.");
             var keep = new List<string>();
             // Ordinal order keeps the list stable, which fixes the backup file numbering in
