@@ -42,7 +42,7 @@ namespace Modmee.Setup {
             object value; return data.TryGetValue(field, out value) ? value as string : null;
         }
         public Installation(string folder) {
-            // The trailing backslash is trimmed, so "C:\" becomes "C:" and fails the length check
+            // The trailing separator is trimmed, so "C:\" becomes "C:" and fails the length check
             // below.
             Root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             if (Root.Length<3 || !Directory.Exists(Root))
