@@ -108,9 +108,9 @@ namespace Modmee.Setup {
             // Picking the plugins folder itself moves the search up to its parent.
             if (Paths.Equals(selected.Name, "plugins") && selected.Parent != null) selected=selected.Parent;
             var tried = new HashSet<string>(Paths); var relative=new[] {"", "bin", "bin/vise", "vise"};
-            var values = new[] { "", "vodka", "lmb", "larp", "larp-more-better" };
-            foreach (var value in values) foreach (var rel in relative) {
-                string full = Path.GetFullPath(Path.Combine(selected.FullName, value, rel));
+            var names = new[] { "", "vodka", "lmb", "larp", "larp-more-better" };
+            foreach (var name in names) foreach (var rel in relative) {
+                string full = Path.GetFullPath(Path.Combine(selected.FullName, name, rel));
                 if (!tried.Add(full) || !File.Exists(Path.Combine(full,"vise_core.dll"))) continue;
                 try {installs.Add(new Installation(full));} catch (Exception ex) {error=ex.Message;}
             }
