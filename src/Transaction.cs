@@ -157,8 +157,8 @@ namespace Modmee.Setup {
             // Renaming installed back to pending makes an interrupted restore show as Interrupted,
             // so a later run resumes it.
             if (Path.GetFileName(log)=="installed.txt") {
-                string writing=Files.At(dir,"pending.txt");
-                File.Move(log,writing); log=writing;
+                string pending=Files.At(dir,"pending.txt");
+                File.Move(log,pending); log=pending;
             }
             work.Reverse();
             foreach (var one in work) {
