@@ -73,8 +73,7 @@ namespace Modmee.Setup {
             // Without a manifest the version stays "unknown" and CanUpgrade stays false.
             if (File.Exists(manifest)) {
                 if (new FileInfo(manifest).Length>65536) throw new InvalidDataException("Unexpected VISE manifest size.");
-                var js = new JavaScriptSerializer();
-                var data = js.Deserialize<Dictionary<string,object>>(File.ReadAllText(manifest));
+                var data = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(manifest));
                 if (data == null || Value(data,"platform")!="windows-x64" || Value(data,"core_library")!="vise_core.dll")
                     throw new InvalidDataException("Expected a Windows x64 VISE installation.");
                 Version current;
