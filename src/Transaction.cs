@@ -93,7 +93,7 @@ namespace Modmee.Setup {
                 string pending = Files.At(dir,"pending.txt");
                 // The journal is written as writing.txt and then renamed, so a half-written
                 // journal never counts as pending.
-                File.WriteAllLines(Files.At(dir,"writing.txt"), work.Select(r => r.Key+" "+r.Old+" "+payload.Expected[r.Key]).ToArray(), System.Text.Encoding.UTF8);
+                File.WriteAllLines(Files.At(dir,"writing.txt"), work.Select(r => r.Key+" "+r.Old+" "+payload.Expected[r.Key]), System.Text.Encoding.UTF8);
                 File.Move(Files.At(dir,"writing.txt"),pending);
                 try {
                     foreach (var one in work) {
